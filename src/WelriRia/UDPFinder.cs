@@ -16,6 +16,7 @@ namespace WelriRia
         static readonly int         TIMEOUT = 2000; //2s
         static readonly string      DISCOVERY = "BrileDex?";
         static readonly string      SET_NETWORK = "RENTELIO-set_network:";
+        static readonly IPAddress   ADDRESS = IPAddress.Parse(Environment.GetEnvironmentVariable("WELRIRIA_ADDRESS") ?? IPAddress.Broadcast.ToString());
 
         bool                        waitting;
         bool                        running;
@@ -118,7 +119,7 @@ namespace WelriRia
             running = false;
             lock (threadLock)
             {
-                Monitor.Wait(threadLock);
+                Monitor.Wait(threadLock, TIMEOUT);
             }
         }
 
@@ -172,7 +173,7 @@ namespace WelriRia
         {
             while (running)
             {
-                IPEndPoint ep = new IPEndPoint(IPAddress.Broadcast, PORT);
+                IPEndPoint ep = new IPEndPoint(ADDRESS, PORT);
 
                 byte[] datagram = Encoding.ASCII.GetBytes(DISCOVERY);
                 udp.Send(datagram, datagram.Length, ep);
@@ -209,7 +210,7 @@ namespace WelriRia
             JavaScriptSerializer jss = new JavaScriptSerializer();
             string objectAsJson = jss.Serialize(device);
             byte[] datagram = Encoding.ASCII.GetBytes(SET_NETWORK + objectAsJson);
-            IPEndPoint ep = new IPEndPoint(IPAddress.Broadcast, PORT);
+            IPEndPoint ep = new IPEndPoint(ADDRESS, PORT);
 
             udp.Send(datagram, datagram.Length, ep);
             NetworkResult result = NetworkResult.Unknown;
