@@ -216,7 +216,9 @@ namespace WelriRia
             NetworkResult result = NetworkResult.Unknown;
             try
             {
-                byte[] data = udp.Receive(ref ep);
+                byte[] data;
+                while ((data = udp.Receive(ref ep)).Length > 0 && data[0] == '{')
+                    HandleFinderData(data);     // a discovery answer that came after FindLoop stopped reading
                 result = HandleSetNetworkData(data, device.serial_number);
             }
             catch (SocketException)

@@ -76,14 +76,18 @@ namespace WelriRia.Tests
             DiscoveryResult device = WaitForDevice("MT2002");
             device.eth_config.IP = "10.1.2.3";
             bool removed = false;
-            UDPFinder.DevicesChanged handler = d => removed |= d == device && !finder.ListDevices().ContainsKey("MT2002");
+            UDPFinder.DevicesChanged handler = d => removed |= d.serial_number == "MT2002" && !finder.ListDevices().ContainsKey("MT2002");
             finder.DevicesChangedEvent += handler;
             UDPFinder.NetworkResult result = finder.SetNetwork(device);
             finder.DevicesChangedEvent -= handler;
 
             Assert.Equal(UDPFinder.NetworkResult.Success, result);
             Assert.True(removed, "no DevicesChangedEvent for the device, or it stayed in ListDevices()");
-            Assert.Equal("10.1.2.3", WaitForDevice("MT2002").eth_config.IP);
+
+            // right after a set, discovery answers still on their way are not the device's answer
+            device.eth_config.IP = "10.1.2.5";
+            Assert.Equal(UDPFinder.NetworkResult.Success, finder.SetNetwork(device));
+            Assert.Equal("10.1.2.5", WaitForDevice("MT2002").eth_config.IP);
         }
 
         [Fact]
