@@ -21,6 +21,8 @@ namespace MidaTec
                     Console.WriteLine("Type <serial> <IP>, or an empty line to end");
                 else if (!finder.ListDevices().TryGetValue(parts[0], out device))
                     Console.WriteLine("Unknown device: " + parts[0]);
+                else if (device.eth_config == null)
+                    Console.WriteLine("No eth_config reported by " + parts[0]);
                 else
                 {
                     device.eth_config.IP = parts[1];

@@ -95,10 +95,13 @@ namespace WelriRia
             if (message == "OK")
             {
                 DiscoveryResult device = null;
-                if (devices.TryGetValue(serialNumber, out device))
+                lock (dataLock)
                 {
-                    devices.Remove(serialNumber);
-                    DevicesChangedEvent?.Invoke(device);
+                    if (devices.TryGetValue(serialNumber, out device))
+                    {
+                        devices.Remove(serialNumber);
+                        DevicesChangedEvent?.Invoke(device);
+                    }
                 }
                 return NetworkResult.Success;
             }
@@ -107,10 +110,11 @@ namespace WelriRia
 
         private void Suspend()
         {
-            waitting = true;
             lock (threadLock)
             {
-                Monitor.Wait(threadLock);
+                waitting = true;
+                if (running)
+                    Monitor.Wait(threadLock);
             }
         }
 
@@ -176,9 +180,9 @@ namespace WelriRia
                 IPEndPoint ep = new IPEndPoint(ADDRESS, PORT);
 
                 byte[] datagram = Encoding.ASCII.GetBytes(DISCOVERY);
-                udp.Send(datagram, datagram.Length, ep);
                 try
                 {
+                    udp.Send(datagram, datagram.Length, ep);
                     while (true)
                     {
                         byte[] data = udp.Receive(ref ep);
@@ -199,7 +203,7 @@ namespace WelriRia
         {
             lock (dataLock)
             {
-                return devices;
+                return new Dictionary<string, DiscoveryResult>(devices);
             }
         }
 
@@ -212,10 +216,10 @@ namespace WelriRia
             byte[] datagram = Encoding.ASCII.GetBytes(SET_NETWORK + objectAsJson);
             IPEndPoint ep = new IPEndPoint(ADDRESS, PORT);
 
-            udp.Send(datagram, datagram.Length, ep);
             NetworkResult result = NetworkResult.Unknown;
             try
             {
+                udp.Send(datagram, datagram.Length, ep);
                 byte[] data;
                 while ((data = udp.Receive(ref ep)).Length > 0 && data[0] == '{')
                     HandleFinderData(data);     // a discovery answer that came after FindLoop stopped reading
@@ -225,8 +229,10 @@ namespace WelriRia
             {
                 result = NetworkResult.Timeout;
             }
-
-            Resume();
+            finally
+            {
+                Resume();
+            }
             return result;
         }
 
@@ -247,6 +253,7 @@ namespace WelriRia
 
             finder.Join(1 * TIMEOUT);
             if (finder.IsAlive) finder.Abort();
+            finder = new Thread(FindLoop);
         }
     }
 }

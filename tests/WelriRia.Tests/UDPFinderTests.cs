@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
+using System.IO;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using WelriRia;
 using Xunit;
 
@@ -87,7 +90,17 @@ namespace WelriRia.Tests
             // right after a set, discovery answers still on their way are not the device's answer
             device.eth_config.IP = "10.1.2.5";
             Assert.Equal(UDPFinder.NetworkResult.Success, finder.SetNetwork(device));
-            Assert.Equal("10.1.2.5", WaitForDevice("MT2002").eth_config.IP);
+
+            // the list is read, a device at a time, while the device comes back
+            DiscoveryResult back = null;
+            for (Stopwatch watch = Stopwatch.StartNew(); back == null && watch.ElapsedMilliseconds < WAIT; )
+                foreach (DiscoveryResult listed in finder.ListDevices().Values)
+                {
+                    Thread.Sleep(1);
+                    if (listed.serial_number == "MT2002")
+                        back = listed;
+                }
+            Assert.Equal("10.1.2.5", back.eth_config.IP);
         }
 
         [Fact]
@@ -100,6 +113,27 @@ namespace WelriRia.Tests
             DiscoveryResult refused = new DiscoveryResult { serial_number = "MT1001", eth_config = new EthConfig { IP = "300.1.2.3" } };
             Assert.Equal(UDPFinder.NetworkResult.Error, finder.SetNetwork(refused));
             Assert.True(finder.ListDevices().ContainsKey("MT1001"));
+        }
+
+        [Fact]
+        public void ProgramSetsEachTypedDeviceThenStops()
+        {
+            DiscoveryResult eth = WaitForDevice("MT1001");
+            WaitForDevice("MT2002");
+            WaitForDevice("MT3003");
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            Console.SetIn(new StringReader("MT2002 10.1.2.6\nMT3003 10.1.2.7\nMT9999 10.1.2.8\n\n"));
+            Assembly.Load("MidaTec").EntryPoint.Invoke(null, new object[] { new string[0] });
+            Assert.Contains("Set network of MT2002: Success", output.ToString());
+            Assert.Contains("Unknown device: MT9999", output.ToString());
+
+            // once stopped, SetNetwork still answers, and Run finds the devices again
+            Task<UDPFinder.NetworkResult> set = Task.Run(() => finder.SetNetwork(eth));
+            Assert.True(set.Wait(WAIT), "SetNetwork() did not return after Stop()");
+            Assert.Equal(UDPFinder.NetworkResult.Success, set.Result);
+            finder.Run();
+            WaitForEvent(d => d.serial_number == "MT1001");
         }
     }
 }
