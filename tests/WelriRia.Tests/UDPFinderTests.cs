@@ -48,12 +48,18 @@ namespace WelriRia.Tests
             return found;
         }
 
+        // reads the list a device at a time, while discovery may add to it
         DiscoveryResult WaitForDevice(string serial)
         {
             Stopwatch watch = Stopwatch.StartNew();
             DiscoveryResult device = null;
-            while (!finder.ListDevices().TryGetValue(serial, out device) && watch.ElapsedMilliseconds < WAIT)
-                Thread.Sleep(50);
+            while (device == null && watch.ElapsedMilliseconds < WAIT)
+                foreach (DiscoveryResult listed in finder.ListDevices().Values)
+                {
+                    Thread.Sleep(1);
+                    if (listed.serial_number == serial)
+                        device = listed;
+                }
             Assert.NotNull(device);
             return device;
         }
@@ -90,17 +96,7 @@ namespace WelriRia.Tests
             // right after a set, discovery answers still on their way are not the device's answer
             device.eth_config.IP = "10.1.2.5";
             Assert.Equal(UDPFinder.NetworkResult.Success, finder.SetNetwork(device));
-
-            // the list is read, a device at a time, while the device comes back
-            DiscoveryResult back = null;
-            for (Stopwatch watch = Stopwatch.StartNew(); back == null && watch.ElapsedMilliseconds < WAIT; )
-                foreach (DiscoveryResult listed in finder.ListDevices().Values)
-                {
-                    Thread.Sleep(1);
-                    if (listed.serial_number == "MT2002")
-                        back = listed;
-                }
-            Assert.Equal("10.1.2.5", back.eth_config.IP);
+            Assert.Equal("10.1.2.5", WaitForDevice("MT2002").eth_config.IP);
         }
 
         [Fact]
