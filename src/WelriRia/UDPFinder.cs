@@ -98,11 +98,10 @@ namespace WelriRia
                 lock (dataLock)
                 {
                     if (devices.TryGetValue(serialNumber, out device))
-                    {
                         devices.Remove(serialNumber);
-                        DevicesChangedEvent?.Invoke(device);
-                    }
                 }
+                if (device != null)
+                    DevicesChangedEvent?.Invoke(device);
                 return NetworkResult.Success;
             }
             return NetworkResult.Error;
